@@ -94,7 +94,7 @@ public class ServerAdminTests
         public void Dispose()
         {
             if (!_process.HasExited) _process.Kill();
-            _process.WaitForExit(60000);
+            _process.WaitForExit((int)Timeout.TotalMilliseconds);
             // Every start of the stand-in but the first follows a HasExited line; wait until each has printed its id.
             var starts = 1 + Lines.Count(line => line.StartsWith("Start Server HasExited"));
             SpinWait.SpinUntil(() => Lines.Count(line => Regex.IsMatch(line, StandIn)) >= starts, Timeout);
