@@ -92,6 +92,7 @@ public static class ServerAdmin
         var error = process.StandardError.ReadToEnd();
         output = standardOutput.Result + error;
         process.WaitForExit();
+        process.Dispose();
         // Returns true only when the child wrote nothing to stderr; the exit code is never
         // checked.
         if (string.IsNullOrEmpty(error))
