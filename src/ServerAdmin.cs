@@ -5,7 +5,7 @@ using System;
 /// </summary>
 public static class ServerAdmin
 {
-    private const int RestartInterval = 3;
+    private const int SaveInterval = 3;
     private const string ServerFileName = @"..\Binaries\Win64\PalServer-Win64-Test-Cmd.exe";
 
     private const string Arguments =
@@ -34,7 +34,7 @@ public static class ServerAdmin
             TimeSpan differenceTime = now - _lastSaveTime;
             // The interval is in hours, so a backup runs when more than 3 hours have passed since
             // the last one; the Days check also covers long gaps.
-            if (differenceTime.Days > 0 || differenceTime.TotalHours > RestartInterval)
+            if (differenceTime.Days > 0 || differenceTime.TotalHours > SaveInterval)
             {
                 _lastSaveTime = now;
                 System.Threading.Thread.Sleep(1000);
