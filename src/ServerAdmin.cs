@@ -53,8 +53,6 @@ public static class ServerAdmin
 
             if (_process != null)
             {
-                if (_process == null)
-                    continue;
                 if (!_process.HasExited)
                     continue;
             }
